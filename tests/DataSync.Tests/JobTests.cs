@@ -10,26 +10,18 @@ namespace DataSync.Tests
 {
     public class JobTests
     {
-        static Dictionary<string, string> Row(params string[] pairs)
-        {
-            var row = new Dictionary<string, string>();
-            for (int i = 0; i < pairs.Length; i += 2)
-                row[pairs[i]] = pairs[i + 1];
-            return row;
-        }
-
         [Fact]
         public void PerAddressUpdateReplacesTheSixQuadatorTables()
         {
             using (var box = new Sandbox("quadator"))
             {
                 box.Sql("insert into xssjk_qita (xinhao) values ('old')");
-                box.Tables["tn_gudingyaoyuanjian"] = new List<Dictionary<string, string>> { box.Record("xssjk_gudingyaoyuanjian", "xinhao", "GY1", "houdu-min", "1.5") };
-                box.Tables["tn_gudingyuankongjian"] = new List<Dictionary<string, string>> { box.Record("xssjk_gudingyuankongjian", "xinhao", "GK1"), box.Record("xssjk_gudingyuankongjian", "xinhao", "GK2") };
-                box.Tables["tn_zhijia"] = new List<Dictionary<string, string>> { box.Record("xssjk_zhijia", "xinhao", "ZJ1", "leibie", "支架"), box.Record("xssjk_zhijia", "xinhao", "ZJ2", "leibie", "其他") };
-                box.Tables["tn_huodongjian"] = new List<Dictionary<string, string>> { box.Record("xssjk_huodongjian", "xinhao", "HD1", "leibie", "活动件"), box.Record("xssjk_huodongjian", "xinhao", "HD2", "leibie", "支架") };
-                box.Tables["tn_guijiaojian"] = new List<Dictionary<string, string>> { box.Record("xssjk_guijiaojian", "xinhao", "FS1", "leibie", "防水栓") };
-                box.Tables["tn_qita"] = new List<Dictionary<string, string>> { box.Record("xssjk_qita", "xinhao", "QT1", "additionfields", null) };
+                box.Tables["tn_gudingyaoyuanjian"] = new[] { box.Record("xssjk_gudingyaoyuanjian", "xinhao", "GY1", "houdu-min", "1.5") };
+                box.Tables["tn_gudingyuankongjian"] = new[] { box.Record("xssjk_gudingyuankongjian", "xinhao", "GK1"), box.Record("xssjk_gudingyuankongjian", "xinhao", "GK2") };
+                box.Tables["tn_zhijia"] = new[] { box.Record("xssjk_zhijia", "xinhao", "ZJ1", "leibie", "支架"), box.Record("xssjk_zhijia", "xinhao", "ZJ2", "leibie", "其他") };
+                box.Tables["tn_huodongjian"] = new[] { box.Record("xssjk_huodongjian", "xinhao", "HD1", "leibie", "活动件"), box.Record("xssjk_huodongjian", "xinhao", "HD2", "leibie", "支架") };
+                box.Tables["tn_guijiaojian"] = new[] { box.Record("xssjk_guijiaojian", "xinhao", "FS1", "leibie", "防水栓") };
+                box.Tables["tn_qita"] = new[] { box.Record("xssjk_qita", "xinhao", "QT1", "additionfields", null) };
 
                 Assert.Equal(0, box.Run());
 
@@ -48,9 +40,9 @@ namespace DataSync.Tests
         {
             using (var box = new Sandbox("czdy"))
             {
-                box.Tables["xssjk_czdy_fangshuijian"] = new List<Dictionary<string, string>> { Row("xinhao", "F1", "guige", "M8", "unlisted", "x") };
-                box.Tables["xssjk_czdy_jiaosuojian"] = new List<Dictionary<string, string>> { Row("xinhao", "J1", "xingzhuang", "圆") };
-                box.Tables["xssjk_czdy_qita"] = new List<Dictionary<string, string>> { Row("xinhao", "Q1", "leixing", "L", "caizhi", "钢") };
+                box.Tables["xssjk_czdy_fangshuijian"] = new[] { Sandbox.Row("xinhao", "F1", "guige", "M8", "unlisted", "x") };
+                box.Tables["xssjk_czdy_jiaosuojian"] = new[] { Sandbox.Row("xinhao", "J1", "xingzhuang", "圆") };
+                box.Tables["xssjk_czdy_qita"] = new[] { Sandbox.Row("xinhao", "Q1", "leixing", "L", "caizhi", "钢") };
 
                 Assert.Equal(0, box.Run());
 
@@ -66,9 +58,9 @@ namespace DataSync.Tests
         {
             using (var box = new Sandbox("czdy", makethumbnilmode: ""))
             {
-                box.Tables["xssjk_czdy_fangshuijian"] = new List<Dictionary<string, string>> { Row("xinhao", "F1", "tupian", "sub/x.png", "gongyitu", "../y.png") };
-                box.Tables["xssjk_czdy_jiaosuojian"] = new List<Dictionary<string, string>> { Row("xinhao", "J1", "tupian", "z.png") };
-                box.Tables["xssjk_czdy_qita"] = new List<Dictionary<string, string>>();
+                box.Tables["xssjk_czdy_fangshuijian"] = new[] { Sandbox.Row("xinhao", "F1", "tupian", "sub/x.png", "gongyitu", "../y.png") };
+                box.Tables["xssjk_czdy_jiaosuojian"] = new[] { Sandbox.Row("xinhao", "J1", "tupian", "z.png") };
+                box.Tables["xssjk_czdy_qita"] = new Dictionary<string, string>[0];
                 box.Image("sub/x.png", 800, 600);
                 box.Image("z.png", 10, 10);
                 box.Image("__/y.png", 10, 10); // the server's name for "__/y.png" is that of "../y.png" too
@@ -108,7 +100,7 @@ namespace DataSync.Tests
         {
             using (var box = new Sandbox("czdy"))
             {
-                box.Tables["xssjk_czdy_fangshuijian"] = new List<Dictionary<string, string>> { Row("xinhao", "F1", "tupian", "missing.png") };
+                box.Tables["xssjk_czdy_fangshuijian"] = new[] { Sandbox.Row("xinhao", "F1", "tupian", "missing.png") };
 
                 box.Run();
 

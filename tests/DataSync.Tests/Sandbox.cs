@@ -24,7 +24,7 @@ namespace DataSync.Tests
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "datasync-" + Guid.NewGuid().ToString("N"));
         public string Db => Path.Combine(Dir, "dataAPP", "ebook.db");
         public string ServerFiles => Path.Combine(Dir, "server", "files");
-        public readonly Dictionary<string, List<Dictionary<string, string>>> Tables = new Dictionary<string, List<Dictionary<string, string>>>();
+        public readonly Dictionary<string, Dictionary<string, string>[]> Tables = new Dictionary<string, Dictionary<string, string>[]>();
         readonly Process server;
 
         public Sandbox(string companyname, string makethumbnilmode = "SHW")
@@ -58,12 +58,21 @@ namespace DataSync.Tests
             }
         }
 
+        /// <summary>A record of the given column and value pairs.</summary>
+        public static Dictionary<string, string> Row(params string[] pairs)
+        {
+            var row = new Dictionary<string, string>();
+            for (int i = 0; i < pairs.Length; i += 2)
+                row[pairs[i]] = pairs[i + 1];
+            return row;
+        }
+
         /// <summary>A record for a per-address table: every column of the local table, "" unless given.</summary>
         public Dictionary<string, string> Record(string table, params string[] pairs)
         {
             var record = Sql($"select name from pragma_table_info('{table}')").ToDictionary(c => c, c => "");
-            for (int i = 0; i < pairs.Length; i += 2)
-                record[pairs[i]] = pairs[i + 1];
+            foreach (var pair in Row(pairs))
+                record[pair.Key] = pair.Value;
             return record;
         }
 
