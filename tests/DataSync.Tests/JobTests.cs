@@ -27,7 +27,7 @@ namespace DataSync.Tests
 
                 Assert.Equal(new[] { "GY1|1.5" }, box.Sql("select xinhao, \"houdu-min\" from xssjk_gudingyaoyuanjian"));
                 Assert.Equal(new[] { "GK1", "GK2" }, box.Sql("select xinhao from xssjk_gudingyuankongjian"));
-                Assert.Equal(new[] { "ZJ1" }, box.Sql("select xinhao from xssjk_zhijia"));
+                Assert.Equal(new[] { "ZJ1|支架" }, box.Sql("select xinhao, leibie from xssjk_zhijia"));
                 Assert.Equal(new[] { "HD1" }, box.Sql("select xinhao from xssjk_huodongjian"));
                 Assert.Equal(new[] { "FS1" }, box.Sql("select xinhao from xssjk_guijiaojian"));
                 Assert.Equal(new[] { "QT1|''" }, box.Sql("select xinhao, quote(additionfields) from xssjk_qita"));
@@ -111,7 +111,7 @@ namespace DataSync.Tests
         }
 
         [Fact]
-        public void FailedPerAddressFetchLeavesTheTableAsItWas()
+        public void FailedPerAddressUpdateLeavesTheTableAsItWas()
         {
             using (var box = new Sandbox("eldavio"))
             {
@@ -121,6 +121,12 @@ namespace DataSync.Tests
 
                 Assert.Equal(new[] { "old" }, box.Sql("select xinhao from xssjk_sq_jiaosuojian"));
                 Assert.Contains("sq_jiaosuojian", File.ReadAllText(Path.Combine(box.Dir, "get_webs_error.txt")));
+
+                box.Tables["sq_jiaosuojian"] = new[] { Sandbox.Row("xinhao", "new") }; // lacks tupian and the other columns
+                box.Run();
+
+                Assert.Equal(new[] { "old" }, box.Sql("select xinhao from xssjk_sq_jiaosuojian"));
+                Assert.StartsWith("电子样册数据更新失败", File.ReadAllText(Path.Combine(box.Dir, "update_error.txt")));
             }
         }
 

@@ -84,11 +84,13 @@ namespace DataSync.Tests
                 bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
         }
 
-        /// <summary>Runs mono DataSync.exe here, pressing Return until its message box is closed.</summary>
+        /// <summary>Runs mono DataSync.exe here in the C locale, pressing Return until its message box is closed.</summary>
         public int Run()
         {
             File.WriteAllText(Path.Combine(Dir, "server", "tables.json"), JsonConvert.SerializeObject(Tables));
-            var program = Process.Start(new ProcessStartInfo("mono", "DataSync.exe") { WorkingDirectory = Dir, UseShellExecute = false });
+            var start = new ProcessStartInfo("mono", "DataSync.exe") { WorkingDirectory = Dir, UseShellExecute = false };
+            start.EnvironmentVariables["LC_ALL"] = "C"; // as on a machine whose default code page is not UTF-8
+            var program = Process.Start(start);
             for (int i = 0; !program.WaitForExit(500); i++)
             {
                 if (i == 120)
